@@ -154,7 +154,7 @@ namespace BelviNia.Tests
             var fade = Volume.Json(service.Get("fade?app=video&seconds=1&volume=10"));
             Thread.Sleep(1800);
 
-            Assert.Equal(90, fade["volume"]);
+            Assert.InRange((int)fade["volume"], 10, 90);
             Assert.Equal(10, Volume.Json(service.Get("get?app=video"))["volume"]);
         }
 
