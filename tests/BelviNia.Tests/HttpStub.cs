@@ -29,9 +29,14 @@ namespace BelviNia.Tests
 
         public void Put(string path, string text)
         {
+            Put(path, Encoding.UTF8.GetBytes(text));
+        }
+
+        public void Put(string path, byte[] data)
+        {
             lock (Files)
             {
-                Files[path] = Encoding.UTF8.GetBytes(text);
+                Files[path] = data;
                 Modified[path] = DateTime.UtcNow;
             }
         }
