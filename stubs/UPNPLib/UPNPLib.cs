@@ -21,7 +21,7 @@ namespace UPNPLib
     /// <summary>
     /// Under Mono an object whose class derives from a ComImport class, and registers an object
     /// creation callback in its static constructor, is a COM object whose methods run as managed
-    /// code.
+    /// code. Mono looks the callback up per class, so each class registers its own.
     /// </summary>
     [ComImport, Guid("6F2A4E1B-6E2B-4C55-9C2D-5A0C1D6B7E01")]
     public class ComObject
@@ -392,8 +392,15 @@ namespace UPNPLib
             }
             catch (WebException ex) when (ex.Response != null)
             {
-                XElement fault = Result(ex.Response);
-                var error = fault.Descendants(Control + "UPnPError").FirstOrDefault();
+                XElement error = null;
+                try
+                {
+                    error = Result(ex.Response).Descendants(Control + "UPnPError").FirstOrDefault();
+                }
+                catch (System.Xml.XmlException)
+                {
+                    // not a SOAP fault
+                }
                 if (error == null)
                     throw new COMException(actionName + " failed: " + ex.Message, ex);
                 throw new COMException((string)error.Element(Control + "errorDescription"),

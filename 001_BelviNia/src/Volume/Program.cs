@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using BelviNia.Audio;
 
@@ -41,7 +40,7 @@ namespace BelviNia.Volume
             prefetch = new PreFetch();
             prefetch.Initialize();
 
-            Task taskversion = DataLoader.LogSoftwareVersion();
+            DataLoader.LogSoftwareVersion();
 
             int port = Convert.ToInt32(DataLoader.GetRegistryValue("port", 8088));
             new VolumeServiceHost().RunService(port);

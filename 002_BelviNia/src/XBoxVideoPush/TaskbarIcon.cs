@@ -23,9 +23,7 @@ namespace BelviNia.XBoxVideoPush
             IntPtr handle = uiThread.Handle;
             Icon appIcon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
 
-            MenuItem logItem = contextMenu.MenuItems.Add("Show Log");
-            logItem.Click += new EventHandler(menuItemLog_Click);
-            contextMenu.Popup += (sender, e) => logItem.Text = Logger.Default.IsConsoleVisible() ? "Hide Log" : "Show Log";
+            contextMenu.MenuItems.Add("Show/Hide Log").Click += new EventHandler(menuItemLog_Click);
             contextMenu.MenuItems.Add("Pause Slideshow").Click += (sender, e) => Program.PauseTimer();
             contextMenu.MenuItems.Add("Start Slideshow").Click += (sender, e) => Program.StartTimer();
             contextMenu.MenuItems.Add("-");
