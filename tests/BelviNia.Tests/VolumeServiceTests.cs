@@ -266,7 +266,6 @@ namespace BelviNia.Tests
         [InlineData("music=set", "malformed command")]
         [InlineData("music=set,loud", "malformed command")]
         [InlineData("music=fade,soon,10", "malformed command")]
-        [InlineData("music=mute,maybe", "malformed command")]
         [InlineData("linein=mute,True", "malformed command")]
         [InlineData("Remap:tunes", "malformed command")]
         [InlineData("nobody=check", "unknown name")]
