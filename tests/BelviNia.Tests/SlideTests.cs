@@ -234,11 +234,19 @@ namespace BelviNia.Tests
         [Fact]
         public void IsChanged()
         {
+            List<XBoxVideoPush.TextBox> Boxes(string words) => new List<XBoxVideoPush.TextBox>() { new XBoxVideoPush.TextBox() { text = words, bounding = new TextRectangle() } };
             var current = Info("a", "b");
             var newer = Info("a", "b");
             newer.slides[1].modified = new DateTime(2026, 2, 1);
             var text = Info("a", "b");
-            text.slides[0].textboxes = new List<XBoxVideoPush.TextBox>() { new XBoxVideoPush.TextBox() { text = "Hi", bounding = new TextRectangle() } };
+            text.slides[0].textboxes = Boxes("Hi");
+            // A text slide has no url: it matches the other list's text slide by its text boxes.
+            var withText = Info("a", null);
+            withText.slides[1].textboxes = Boxes("Hi");
+            var sameText = Info(null, "a");
+            sameText.slides[0].textboxes = Boxes("Hi");
+            var otherText = Info("a", null);
+            otherText.slides[1].textboxes = Boxes("Ho");
             var faster = Info("a", "b");
             faster.fps = 20;
 
@@ -249,6 +257,8 @@ namespace BelviNia.Tests
             Assert.True(current.IsChanged(newer));
             Assert.True(current.IsChanged(text));
             Assert.True(current.IsChanged(faster));
+            Assert.False(withText.IsChanged(sameText));
+            Assert.True(withText.IsChanged(otherText));
         }
 
         [Fact]

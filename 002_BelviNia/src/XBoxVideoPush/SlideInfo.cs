@@ -122,7 +122,7 @@ namespace BelviNia.XBoxVideoPush
                 return true;
             foreach (var slide in info.slides)
             {
-                var x = slides.FirstOrDefault(s => s.url.Equals(slide.url));
+                var x = slides.FirstOrDefault(s => string.Equals(s.url, slide.url));
                 if (x == null) // slide not found
                     return true;
                 if (slide.modified > x.modified) // updated slide
