@@ -2,6 +2,7 @@ extern alias volume;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -156,6 +157,26 @@ namespace BelviNia.Tests
 
             Assert.InRange((int)fade["volume"], 10, 90);
             Assert.Equal(10, Volume.Json(service.Get("get?app=video"))["volume"]);
+        }
+
+        [Fact]
+        public void FadeTakesFractionalSecondsWhereTheCultureWritesDecimalCommas()
+        {
+            CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                service.Post("set", "{\"app\":\"music\",\"volume\":\"90\"}");
+                var fade = Volume.Json(service.Get("fade?app=music&seconds=0.5&volume=20"));
+                Thread.Sleep(1300);
+
+                Assert.False(fade.ContainsKey("error"));
+                Assert.Equal(20, Volume.Json(service.Get("get?app=music"))["volume"]);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -71,6 +71,7 @@ namespace BelviNia.Volume
         bool _isDirty;
 
         Task _AutoSaveTask;
+        Random _rand = new Random();
         CancellationTokenSource _quitting;
 
         public PreFetch()
@@ -183,7 +184,10 @@ namespace BelviNia.Volume
                         Flush();
 
                     // Clean up a task if it is completed
-                    foreach (var item in _Active.Where(a => a.task.IsCompleted).ToArray())
+                    ActiveFetch[] completed;
+                    lock (_Active)
+                        completed = _Active.Where(a => a.task.IsCompleted).ToArray();
+                    foreach (var item in completed)
                     {
                         lock (_Active)
                         {
@@ -252,7 +256,10 @@ namespace BelviNia.Volume
             }
             if (fetched != null)
             {
-                foreach (ActiveFetch a in _Active.Where(af => af.item.OriginURL.Equals(fetched.OriginURL)).ToArray())
+                ActiveFetch[] matching;
+                lock (_Active)
+                    matching = _Active.Where(af => af.item.OriginURL.Equals(fetched.OriginURL)).ToArray();
+                foreach (ActiveFetch a in matching)
                 {
                     Task<bool> t = a.task;
                     if (t.IsCompleted)
@@ -274,14 +281,14 @@ namespace BelviNia.Volume
             // Not started and no pending action
             if (fetched == null)
             {
-                Random rand = new Random();
                 Uri xUrl = new Uri(url);
                 if (xUrl.IsFile)
                     return @"";
                 string name = Path.GetFileNameWithoutExtension(xUrl.AbsolutePath);
                 string ext = Path.GetExtension(xUrl.AbsolutePath);
 
-                name = name + rand.Next().ToString() + ext;
+                lock (_rand)
+                    name = name + _rand.Next().ToString() + ext;
 
                 fetched = new FetchItem()
                 {
@@ -295,7 +302,8 @@ namespace BelviNia.Volume
 
             lock (_FetchData)
             {
-                _FetchData.Add(fetched);
+                if (!_FetchData.Contains(fetched))
+                    _FetchData.Add(fetched);
                 _isDirty = true;
             }
 
@@ -305,7 +313,8 @@ namespace BelviNia.Volume
                 item = fetched,
                 task = t1
             };
-            _Active.Add(active);
+            lock (_Active)
+                _Active.Add(active);
 
             // Meanwhile, while client retries, get the remote URL to fetch in the mean time
             return @""; // In progress

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
@@ -38,7 +39,7 @@ namespace BelviNia.Volume
 
         public Stream Fade(string app, decimal seconds, string volume)
         {
-            string s_cmd = String.Format("{0}=fade,{1},{2}", app, seconds.ToString(), volume);
+            string s_cmd = String.Format("{0}=fade,{1},{2}", app, seconds.ToString(CultureInfo.InvariantCulture), volume);
             WebOperationContext.Current.OutgoingResponse.ContentType = "application/json; charset=utf-8";
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
 
