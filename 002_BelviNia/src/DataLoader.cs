@@ -58,6 +58,10 @@ namespace BelviNia
 
                 Encoding enc = Encoding.GetEncoding("utf-8");
 
+                // Timeout does not apply to an asynchronous request, so the request is aborted
+                // when the time is up.
+                using (CancellationTokenSource timer = new CancellationTokenSource(timeout))
+                using (timer.Token.Register(webRequest.Abort))
                 using (HttpWebResponse webResponse = await webRequest.GetResponseAsync() as HttpWebResponse)
                 {
                     // When the server sends no Last-Modified header, this property yields the
@@ -276,6 +280,8 @@ namespace BelviNia
                         while ((n = responseStream.Read(buffer, 0, buffer.Length)) != 0)
                             memstream.Write(buffer, 0, n);
 
+                        // Rewound, so the caller reads the download from its start.
+                        memstream.Position = 0;
                         return memstream;
                     }
                 }

@@ -21,9 +21,9 @@ namespace BelviNia
             graphics.CompositingQuality = CompositingQuality.HighQuality;
             graphics.DrawImage(start, Rect);
             // Width reaches the full Rect width at frame transitionframes-1. Width 800 with 10
-            // frames at frame 4 gives 400, drawn centred at x=200.
+            // frames at frame 4 gives 400, drawn centred at x=200 from the Rect's left edge.
             int width = (Rect.Width * (frame + 1)) / (transitionframes);
-            graphics.DrawImage(end, (Rect.Width - width) / 2F, 0, width, Rect.Height);
+            graphics.DrawImage(end, Rect.X + (Rect.Width - width) / 2F, Rect.Y, width, Rect.Height);
             graphics.Flush();
         }
 

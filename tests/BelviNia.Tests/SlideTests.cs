@@ -153,6 +153,19 @@ namespace BelviNia.Tests
         }
 
         [Fact]
+        public void ADownloadedSlideImageIsReadFromItsStart()
+        {
+            server.Put("red.png", Png(Color.Red));
+
+            using (Stream image = DataLoader.DownloadStream(server.Url + "red.png"))
+            using (var read = new MemoryStream())
+            {
+                image.CopyTo(read);
+                Assert.Equal(Png(Color.Red), read.ToArray());
+            }
+        }
+
+        [Fact]
         public void AListWithNoValidSlideMakesNoVideo()
         {
             server.Put("slides.json", "[{\"url\":\"" + server.Url + "gone.png\"}]");

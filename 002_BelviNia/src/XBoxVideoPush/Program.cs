@@ -92,12 +92,12 @@ namespace BelviNia.XBoxVideoPush
                     service.Start();
                 else if(service.Status == ServiceControllerStatus.Paused)
                     service.Continue();
-                // After Start or Continue the status is usually still pending. WaitForStatus has
-                // no timeout, so startup blocks until the service reports Running.
+                // After Start or Continue the status is usually still pending. The wait ends after
+                // 30 seconds with an exception, which is logged below, and startup goes on.
                 if (service.Status != ServiceControllerStatus.Running)
                 {
                     Logger.Default.LogInfo("Waiting for MiniWeb Service to start");
-                    service.WaitForStatus(ServiceControllerStatus.Running);                               
+                    service.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));                               
                 }
             }
             catch (Exception ex)

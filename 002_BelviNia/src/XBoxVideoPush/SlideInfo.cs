@@ -251,6 +251,7 @@ namespace BelviNia.XBoxVideoPush
             // create unique filename for new video
             var rnd = new Random();
             string videodestination;
+            string previousvideofile = videofile;
             do
             {
                 // A fresh random name each time, so a video still held open by a player is never
@@ -260,16 +261,18 @@ namespace BelviNia.XBoxVideoPush
             } while (File.Exists(videodestination));
 
             Logger.Default.LogDebug("Video Destination {0}", videodestination);
+            WMVFile writer = null;
+            Bitmap frame = null;
             try
             {
-                WMVFile videofile = new WMVFile(videodestination, Defs.MediaSubType.WMV2, fps, Width, Height, bitrate);
+                writer = new WMVFile(videodestination, Defs.MediaSubType.WMV2, fps, Width, Height, bitrate);
                 Logger.Default.LogDebug("starting video with {0} slides", validslides.Length);
                 var sw = new System.Diagnostics.Stopwatch();
                 sw.Start();
                 int p = -1;
                 int p2 = rnd.Next(validslides.Length);
                 int p1 = p2;
-                Bitmap frame = new Bitmap(Width, Height);
+                frame = new Bitmap(Width, Height);
                 using (Graphics graphics = Graphics.FromImage(frame))
                 {
                     Rectangle rect = new Rectangle(0, 0, frame.Width, frame.Height);
@@ -283,7 +286,7 @@ namespace BelviNia.XBoxVideoPush
                             // The first hold frame of each slide is passed true for the first
                             // flag; the second flag is true only once k is past two seconds of
                             // frames.
-                            videofile.AppendNewFrame(frame, k == 0, (k > fps*2));
+                            writer.AppendNewFrame(frame, k == 0, (k > fps*2));
                         }
                         p = p1;
                         do
@@ -301,12 +304,12 @@ namespace BelviNia.XBoxVideoPush
                             for (int k = 0; k < transition; k++)
                             {
                                 transition2.Render(graphics, validslides[p].bitmap, validslides[p1].bitmap, k, transition);
-                                videofile.AppendNewFrame(frame, true, false);
+                                writer.AppendNewFrame(frame, true, false);
                             }
                         }
                     }
                 }
-                videofile.Close();
+                writer.Close();
                 frame.Dispose();
                 // Bitmaps are freed after encoding so the next render starts without them.
                 foreach (var slide in validslides) 
@@ -322,8 +325,14 @@ namespace BelviNia.XBoxVideoPush
             {
                 Logger.Default.LogError("ERROR: Exception making video {0}\r\n{1}", videodestination, ex.Message);
                 Logger.Default.LogDebug("DEBUG: {0}", ex.StackTrace);
+                // The writer and frame are closed first, so the partial file can be deleted.
+                if (writer != null)
+                    try { writer.Close(); } catch { }
+                if (frame != null)
+                    frame.Dispose();
                 // A failed render removes its partial file so the next run does not find a broken
-                // video.
+                // video, and videofile keeps the name it had.
+                videofile = previousvideofile;
                 if (File.Exists(videodestination))
                     File.Delete(videodestination);
                 return false;

@@ -20,7 +20,7 @@ namespace BelviNia.XBoxVideoPush
             catch (Exception)
             {
                 Logger.Default.LogWarning("WARNING: Invalid color: {0}", str);
-                brush = Brushes.White;
+                brush = new SolidBrush(Color.White);
             }
             return brush;
         }
@@ -119,6 +119,9 @@ namespace BelviNia.XBoxVideoPush
             sfmt.Alignment = StringAlignment.Center;
 
             g.DrawString(text, f, b, r, sfmt);
+            f.Dispose();
+            b.Dispose();
+            sfmt.Dispose();
         }
     }
 
@@ -216,7 +219,10 @@ namespace BelviNia.XBoxVideoPush
                         Brush b = DrawHelpers.BrushFromString(bgcolor);
 
                         if (b != null)
+                        {
                             g.FillRectangle(b, 0, 0, w, h);
+                            b.Dispose();
+                        }
                     }
 
                     if (textboxes != null)

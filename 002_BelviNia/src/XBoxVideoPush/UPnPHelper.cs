@@ -157,11 +157,6 @@ namespace BelviNia.XBoxVideoPush
 			try
 			{
 				finder.CancelAsyncFind(_id);
-				Marshal.ReleaseComObject(finder);
-				if (callback != null)
-				{
-					callback.Dispose();
-				}
 			}
 			catch (COMException ex)
 			{
@@ -169,7 +164,12 @@ namespace BelviNia.XBoxVideoPush
 			}
 			finally
 			{
-				// Cleared in finally so a failed cancel still allows a new search.
+				// Released and cleared in finally so a failed cancel still allows a new search.
+				Marshal.ReleaseComObject(finder);
+				if (callback != null)
+				{
+					callback.Dispose();
+				}
 				finder = null;
 				callback = null;
 			}

@@ -37,13 +37,13 @@ namespace BelviNia.XBoxVideoPush
             // Port 0 lets the system choose a free local port; replies to M-SEARCH come back to
             // this same socket.
             var port = DataLoader.GetRegistryValue("port", 0);
-            _udpListener = new UdpClient((int)port);
             
             try
             {
+                _udpListener = new UdpClient((int)port);
                 _udpListener.Client.ReceiveBufferSize = 65536;
                 Logger.Default.LogInfo("Listening for devices on port {0}", ((IPEndPoint)_udpListener.Client.LocalEndPoint).Port);
-                _udpListener.BeginReceive(new AsyncCallback(recv), null);
+                _udpListener.BeginReceive(new AsyncCallback(recv), _udpListener);
                 return true;
             }
             catch (Exception)
@@ -54,11 +54,22 @@ namespace BelviNia.XBoxVideoPush
 
         private void recv(IAsyncResult res)
         {
+            // The receive belongs to the listener that began it, which Dispose or a new
+            // StartListening may have closed meanwhile.
+            UdpClient listener = (UdpClient)res.AsyncState;
             IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 8000);
-            byte[] receivedBytes = _udpListener.EndReceive(res, ref RemoteIpEndPoint);
+            byte[] receivedBytes;
+            try
+            {
+                receivedBytes = listener.EndReceive(res, ref RemoteIpEndPoint);
 
-            // restart listening for udp data packages
-            _udpListener.BeginReceive(new AsyncCallback(recv), null);
+                // restart listening for udp data packages
+                listener.BeginReceive(new AsyncCallback(recv), listener);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
 
             // Parse response
             // HTTP/1.1 200 OK
