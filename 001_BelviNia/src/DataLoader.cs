@@ -102,7 +102,7 @@ namespace BelviNia
                         byte[] buffer = new byte[16384];
                         int bytesRead;
 
-                        while ((bytesRead = await inputReader.ReadAsync(buffer, 0, 16384)) > 0)
+                        while ((bytesRead = await inputReader.ReadAsync(buffer, 0, buffer.Length)) > 0)
                         {
                             await outputWriter.WriteAsync(buffer, 0, bytesRead);
                         }
@@ -126,8 +126,7 @@ namespace BelviNia
             try
             {
                 Assembly ass = System.Reflection.Assembly.GetEntryAssembly();
-                Type ty = typeof(AssemblyCompanyAttribute);
-                object[] atr = ass.GetCustomAttributes(ty, false);
+                object[] atr = ass.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false);
 
                 AssemblyCompanyAttribute aca = (AssemblyCompanyAttribute)atr[0];
                 path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -162,8 +161,7 @@ namespace BelviNia
                 {
                     using (FileStream file = new FileStream(XmlFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        T Retval = (T)reader.Deserialize(file);
-                        return Retval;
+                        return (T)reader.Deserialize(file);
                     }
                 }
                 catch (DirectoryNotFoundException)

@@ -24,33 +24,29 @@ namespace BelviNia.Volume
         public float Volume { get; set;}
         public string Name { get; set;}
 
-        ~Fader()
-        {
-        }
-
         // Newly added to target either the control or a volume control part
         public void FadePart()
         {
             IAudioVolumeLevel vol = Program.GetVolumeObject(_part);
             if (vol == null)
                 return;
-            float dB = Program.GetVolumeLevelAsPercentage(vol);
-            float targetdB = Volume;
-            float deltaVol = (targetdB - dB) / (this.Seconds * 10);
+            float level = Program.GetVolumeLevelAsPercentage(vol);
+            float targetLevel = Volume;
+            float deltaVol = (targetLevel - level) / (this.Seconds * 10);
 
-            for (float gain = 0; gain < Seconds; gain += 0.1f)
+            for (float ftimer = 0; ftimer < Seconds; ftimer += 0.1f)
             {
-                dB += deltaVol;
+                level += deltaVol;
 
                 // Test for cancellation of the fade by another command
                 float? target = Program.GetTargetVolume(Name);
                 if (target != null && Math.Abs((float)target - Volume) > 0.1)
                     return;
 
-                Program.SetVolumeLevelAsPercentage(vol, dB);
+                Program.SetVolumeLevelAsPercentage(vol, level);
                 Thread.Sleep(100);
             }
-            Program.SetVolumeLevelAsPercentage(vol, targetdB);
+            Program.SetVolumeLevelAsPercentage(vol, targetLevel);
         }
 
         // Try the old session volume control approach

@@ -307,11 +307,10 @@ namespace BelviNia.Volume
                 _isDirty = true;
             }
 
-            Task<bool> t1 = Downloader(fetched);
             ActiveFetch active = new ActiveFetch()
             {
                 item = fetched,
-                task = t1
+                task = Downloader(fetched)
             };
             lock (_Active)
                 _Active.Add(active);
@@ -338,7 +337,7 @@ namespace BelviNia.Volume
                     byte[] buffer = new byte[16384];
                     int bytesRead;
 
-                    while ((bytesRead = await inputStream.ReadAsync(buffer, 0, 16384)) > 0)
+                    while ((bytesRead = await inputStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                     {
                         await outputStream.WriteAsync(buffer, 0, bytesRead);
                     }

@@ -34,7 +34,6 @@ namespace BelviNia.Volume
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Accept");
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Methods", "GET, POST");
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Public", "OPTIONS, GET, POST");
-            return;
         }
 
         public Stream Fade(string app, decimal seconds, string volume)
