@@ -54,7 +54,6 @@ namespace UPNPLib
         string FriendlyName { get; }
         string UniqueDeviceName { get; }
         string Description { get; }
-        string ModelName { get; }
         IUPnPServices Services { get; }
     }
 
@@ -263,7 +262,6 @@ namespace UPNPLib
         public string FriendlyName { get { return Value("friendlyName"); } }
         public string UniqueDeviceName { get { return Value("UDN"); } }
         public string Description { get { return Value("modelDescription"); } }
-        public string ModelName { get { return Value("modelName"); } }
 
         public IUPnPServices Services
         {

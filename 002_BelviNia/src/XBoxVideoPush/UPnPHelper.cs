@@ -25,10 +25,6 @@ namespace BelviNia.XBoxVideoPush
 		private int _id;
 		private UPnPUnicastDiscover _searchKnown;
 
-		public UPnPHelper()
-		{
-		}
-
 		/// <summary>
 		/// Only callback and _searchKnown are disposed here; finder is only dropped, so call
 		/// StopDeviceSearch first to cancel the search.
@@ -72,7 +68,7 @@ namespace BelviNia.XBoxVideoPush
 			}
 			catch (COMException)
 			{
-				Logger.Default.LogError("Exception loading device from url. {0}", new object[] { url });
+				Logger.Default.LogError("Exception loading device from url. {0}", url);
 			}
 			finally
 			{
@@ -90,7 +86,7 @@ namespace BelviNia.XBoxVideoPush
 		{
 			if (_searchKnown == null)
 			{
-				_searchKnown = new UPnPUnicastDiscover(new UPnPUnicastDiscover.LoadDeviceHandler(LoadDevice));
+				_searchKnown = new UPnPUnicastDiscover(LoadDevice);
 				_searchKnown.StartListening();
 			}
 			foreach (string address in IPAddresses)
@@ -107,7 +103,7 @@ namespace BelviNia.XBoxVideoPush
 		{
 			if (finder != null)
 			{
-				Logger.Default.LogError("UPnPDeviceFinder not released. Cannot search.", new object[0]);
+				Logger.Default.LogError("UPnPDeviceFinder not released. Cannot search.");
 				return false;
 			}
 			try
@@ -116,14 +112,14 @@ namespace BelviNia.XBoxVideoPush
 				callback = new DeviceFinderCallback();
 				// Passes 3 to SetAddressFamily after CreateAsyncFind and before StartAsyncFind, so
 				// it applies to this search.
-				_id = finder.CreateAsyncFind("upnp:rootdevice", 0u, callback);
+				_id = finder.CreateAsyncFind("upnp:rootdevice", 0, callback);
 				((IUPnPAddressFamilyControl)finder).SetAddressFamily(3);
 				finder.StartAsyncFind(_id);
 				return true;
 			}
 			catch (COMException ex)
 			{
-				Logger.Default.LogError("Exception starting discovery. {0}", new object[] { ex.Message });
+				Logger.Default.LogError("Exception starting discovery. {0}", ex.Message);
 			}
 			return false;
 		}
@@ -160,7 +156,7 @@ namespace BelviNia.XBoxVideoPush
 			}
 			catch (COMException ex)
 			{
-				Logger.Default.LogWarning("Exception cancelling discovery. {0}", new object[] { ex.Message });
+				Logger.Default.LogWarning("Exception cancelling discovery. {0}", ex.Message);
 			}
 			finally
 			{
@@ -244,15 +240,15 @@ namespace BelviNia.XBoxVideoPush
 				service = device.FindService("urn:schemas-upnp-org:service:AVTransport:1");
 				if (service == null)
 				{
-					Logger.Default.LogError("\tAVTransport service not found for {0}", new object[] { device.FriendlyName });
+					Logger.Default.LogError("\tAVTransport service not found for {0}", device.FriendlyName);
 					return false;
 				}
 				object value = service.QueryStateVariable("TransportState");
-				Logger.Default.LogError("\tTransport State is {0}", new object[] { value });
+				Logger.Default.LogError("\tTransport State is {0}", value);
 				value = service.QueryStateVariable("TransportStatus");
-				Logger.Default.LogError("\tTransport Status is {0}", new object[] { value });
+				Logger.Default.LogError("\tTransport Status is {0}", value);
 				value = service.QueryStateVariable("CurrentPlayMode");
-				Logger.Default.LogError("\tPlay Mode is {0}", new object[] { value });
+				Logger.Default.LogError("\tPlay Mode is {0}", value);
 				object output = null;
 				service.InvokeAction("GetMediaInfo", instanceArgs, ref output);
 				// GetMediaInfo outputs are positional: 1 duration, 2 current URI, 4 next URI, 6
@@ -260,15 +256,15 @@ namespace BelviNia.XBoxVideoPush
 				object[] mediaInfo = output as object[];
 				if (mediaInfo != null)
 				{
-					Logger.Default.LogError("\tMedia Duration: {0}", new object[] { mediaInfo[1] });
-					Logger.Default.LogError("\tPlay Medium: {0}", new object[] { mediaInfo[6] });
-					Logger.Default.LogError("\tCurrent URI: {0}", new object[] { mediaInfo[2] });
-					Logger.Default.LogError("\tNext URI: {0}", new object[] { mediaInfo[4] });
+					Logger.Default.LogError("\tMedia Duration: {0}", mediaInfo[1]);
+					Logger.Default.LogError("\tPlay Medium: {0}", mediaInfo[6]);
+					Logger.Default.LogError("\tCurrent URI: {0}", mediaInfo[2]);
+					Logger.Default.LogError("\tNext URI: {0}", mediaInfo[4]);
 				}
 			}
 			catch (COMException ex)
 			{
-				Logger.Default.LogError("\tError getting state information.\r\n\t: {1}", new object[] { device.FriendlyName, ex.Message });
+				Logger.Default.LogError("\tError getting state information.\r\n\t: {1}", device.FriendlyName, ex.Message);
 			}
 			finally
 			{
@@ -296,13 +292,13 @@ namespace BelviNia.XBoxVideoPush
 				service = device.FindService("urn:schemas-upnp-org:service:AVTransport:1");
 				if (service == null)
 				{
-					Logger.Default.LogDebug("AVTransport service not found for {0}", new object[] { device.FriendlyName });
+					Logger.Default.LogDebug("AVTransport service not found for {0}", device.FriendlyName);
 					return false;
 				}
 			}
 			catch (COMException ex)
 			{
-				Logger.Default.LogError("Unable to load services for {0}. Device may have disconnected.\r\n\t: {1}", new object[] { device.FriendlyName, ex.Message });
+				Logger.Default.LogError("Unable to load services for {0}. Device may have disconnected.\r\n\t: {1}", device.FriendlyName, ex.Message);
 				return false;
 			}
 			try
@@ -310,14 +306,14 @@ namespace BelviNia.XBoxVideoPush
 				object output = null;
 				object[] uriArgs = new object[] { "0", url, "" };
 				object[] pauseArgs = new object[] { "0" };
-				Logger.Default.LogInfo("Queuing media to {0}", new object[] { device.FriendlyName });
+				Logger.Default.LogInfo("Queuing media to {0}", device.FriendlyName);
 				object result;
 				object state = service.QueryStateVariable("TransportState");
 				// A playing device is paused rather than cleared, so the current clip is not wiped
 				// before the new URI is set.
 				if ("PLAYING".Equals(state))
 				{
-					Logger.Default.LogDebug("Pausing {0} prior to queue", new object[] { device.FriendlyName });
+					Logger.Default.LogDebug("Pausing {0} prior to queue", device.FriendlyName);
 					output = null;
 					result = service.InvokeAction("Pause", pauseArgs, ref output);
 				}
@@ -334,7 +330,7 @@ namespace BelviNia.XBoxVideoPush
 				// failure.
 				if (result != null)
 				{
-					Logger.Default.LogError("Error sending SetAVTransportURI to {0}. response = {1}", new object[] { device.FriendlyName, result });
+					Logger.Default.LogError("Error sending SetAVTransportURI to {0}. response = {1}", device.FriendlyName, result);
 					return false;
 				}
 				if (!string.IsNullOrEmpty(urlNext))
@@ -349,10 +345,10 @@ namespace BelviNia.XBoxVideoPush
 			catch (COMException ex)
 			{
 				// ErrorCode & 0xFFFF keeps the low 16-bit code, e.g. 0x80040000 | 714 gives 714.
-				Logger.Default.LogError("Exception in Queue to {0}. {1}, {3}\r\n\turl: {2}", new object[] { device.FriendlyName, ex.Message, url, ex.ErrorCode & 0xFFFF });
+				Logger.Default.LogError("Exception in Queue to {0}. {1}, {3}\r\n\turl: {2}", device.FriendlyName, ex.Message, url, ex.ErrorCode & 0xFFFF);
 				if (ex.InnerException != null)
 				{
-					Logger.Default.LogError("Inner Exception  {0}, {1}", new object[] { ex.InnerException.Message, ex.InnerException.HResult });
+					Logger.Default.LogError("Inner Exception  {0}, {1}", ex.InnerException.Message, ex.InnerException.HResult);
 				}
 				return false;
 			}
@@ -381,13 +377,13 @@ namespace BelviNia.XBoxVideoPush
 				service = device.FindService("urn:schemas-upnp-org:service:AVTransport:1");
 				if (service == null)
 				{
-					Logger.Default.LogDebug("AVTransport service not found for {0}", new object[] { device.FriendlyName });
+					Logger.Default.LogDebug("AVTransport service not found for {0}", device.FriendlyName);
 					return null;
 				}
 			}
 			catch (COMException ex)
 			{
-				Logger.Default.LogError("Unable to load services for {0}. Device may have disconnected.\r\n\t: {1}", new object[] { device.FriendlyName, ex.Message });
+				Logger.Default.LogError("Unable to load services for {0}. Device may have disconnected.\r\n\t: {1}", device.FriendlyName, ex.Message);
 				return null;
 			}
 			try
@@ -404,13 +400,13 @@ namespace BelviNia.XBoxVideoPush
 					{
 						if (flags.HasFlag(PlayFlags.ONLYIFNOTPLAYING))
 						{
-							Logger.Default.LogInfo("{0} already playing", new object[] { device.FriendlyName });
+							Logger.Default.LogInfo("{0} already playing", device.FriendlyName);
 							return state.ToString();
 						}
 					}
 					else if (flags.HasFlag(PlayFlags.ONLYIFPLAYING))
 					{
-						Logger.Default.LogInfo("{0} not playing, so will not continue", new object[] { device.FriendlyName });
+						Logger.Default.LogInfo("{0} not playing, so will not continue", device.FriendlyName);
 						return state.ToString();
 					}
 				}
@@ -423,12 +419,12 @@ namespace BelviNia.XBoxVideoPush
 					result = service.InvokeAction("SetAVTransportURI", clearArgs, ref output);
 					result = service.InvokeAction("SetNextAVTransportURI", clearArgs, ref output);
 				}
-				Logger.Default.LogInfo("Playing media to {0}", new object[] { device.FriendlyName });
+				Logger.Default.LogInfo("Playing media to {0}", device.FriendlyName);
 				output = null;
 				result = service.InvokeAction("SetAVTransportURI", uriArgs, ref output);
 				if (result != null)
 				{
-					Logger.Default.LogError("Error using SetAVTransportURI to {0}. response = {1}", new object[] { device.FriendlyName, result });
+					Logger.Default.LogError("Error using SetAVTransportURI to {0}. response = {1}", device.FriendlyName, result);
 					return null;
 				}
 				if (!string.IsNullOrEmpty(urlNext))
@@ -455,7 +451,7 @@ namespace BelviNia.XBoxVideoPush
 				result = service.InvokeAction("Play", playArgs, ref output);
 				if (result != null)
 				{
-					Logger.Default.LogError("Error using Play to {0}. response = {1}", new object[] { device.FriendlyName, result });
+					Logger.Default.LogError("Error using Play to {0}. response = {1}", device.FriendlyName, result);
 					return null;
 				}
 				// Read again after Play, so a slow device may still report TRANSITIONING.
@@ -464,7 +460,7 @@ namespace BelviNia.XBoxVideoPush
 			}
 			catch (COMException ex)
 			{
-				Logger.Default.LogError("Exception in Play to {0}. {1}, {3}, {4}\r\n\turl: {2}", new object[] { device.FriendlyName, ex.Message, url, ex.ErrorCode, ex.HResult });
+				Logger.Default.LogError("Exception in Play to {0}. {1}, {3}, {4}\r\n\turl: {2}", device.FriendlyName, ex.Message, url, ex.ErrorCode, ex.HResult);
 				return null;
 			}
 			finally

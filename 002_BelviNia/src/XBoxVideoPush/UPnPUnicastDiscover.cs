@@ -279,7 +279,6 @@ namespace BelviNia.XBoxVideoPush
         void UPNPLib.IUPnPDeviceFinderCallback.DeviceAdded(int findData, UPNPLib.UPnPDevice device)
         {
             Logger.Default.LogInfo("{0}, {1}", device.FriendlyName, device.Description);
-            var model = device.ModelName;
             // Only media renderers are kept, one per unique device name; every other device object
             // is released here.
             if (device.Description == "Digital Media Renderer")
