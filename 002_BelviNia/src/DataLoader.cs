@@ -56,8 +56,6 @@ namespace BelviNia
                 webRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.2; WOW64; Trident/7.0; rv:11.0) like Gecko";
                 webRequest.Method = "HEAD";
 
-                Encoding enc = Encoding.GetEncoding("utf-8");
-
                 // Timeout does not apply to an asynchronous request, so the request is aborted
                 // when the time is up.
                 using (CancellationTokenSource timer = new CancellationTokenSource(timeout))
@@ -90,8 +88,6 @@ namespace BelviNia
                 webRequest.ReadWriteTimeout = timeout;
                 webRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.2; WOW64; Trident/7.0; rv:11.0) like Gecko";
                 webRequest.Method = "HEAD";
-
-                Encoding enc = Encoding.GetEncoding("utf-8");
 
                 using (HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse)
                 {
@@ -222,7 +218,6 @@ namespace BelviNia
         /// </summary>
         internal static async Task<bool> DownloadToFileAsync(string SourceUrl, string DestFilename)
         {
-            DateTime start_time = DateTime.UtcNow;
             try
             {
                 using (Stream responseStream = (await System.Net.WebRequest.Create(SourceUrl).GetResponseAsync()).GetResponseStream())
@@ -230,11 +225,11 @@ namespace BelviNia
                     using (Stream fileStream = File.Create(DestFilename, 16384, FileOptions.Asynchronous))
                     {
                         byte[] bytes = new byte[16384];
-                        int readBytes = await responseStream.ReadAsync(bytes, 0, 16384);
+                        int readBytes = await responseStream.ReadAsync(bytes, 0, bytes.Length);
                         while (readBytes > 0)
                         {
                             await fileStream.WriteAsync(bytes, 0, readBytes);
-                            readBytes = await responseStream.ReadAsync(bytes, 0, 16384);
+                            readBytes = await responseStream.ReadAsync(bytes, 0, bytes.Length);
                         }
                     }
 
@@ -258,8 +253,6 @@ namespace BelviNia
                 webRequest.Timeout = timeout;
                 webRequest.ReadWriteTimeout = timeout;
                 webRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.2; WOW64; Trident/7.0; rv:11.0) like Gecko";
-
-                Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
 
                 using (HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse)
                 {
@@ -306,8 +299,6 @@ namespace BelviNia
                 webRequest.Timeout = timeout;
                 webRequest.ReadWriteTimeout = timeout;
                 webRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.2; WOW64; Trident/7.0; rv:11.0) like Gecko";
-
-                Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
 
                 using (HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse)
                 {
@@ -422,9 +413,9 @@ namespace BelviNia
             {
                 try
                 {
-                    using (FileStream outfile = new System.IO.FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (FileStream infile = new System.IO.FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        return (T)serializer.Deserialize(outfile);
+                        return (T)serializer.Deserialize(infile);
                     }
                 }
                 catch (DirectoryNotFoundException)

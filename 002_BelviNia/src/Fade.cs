@@ -73,8 +73,6 @@ namespace BelviNia
                 ColorAdjustType.Bitmap);
             graphics.DrawImage(start, Rect, 0, 0, start.Width, start.Height, GraphicsUnit.Pixel, imageAttributes);
             graphics.Flush();
-            return;
-
         }
 
     }

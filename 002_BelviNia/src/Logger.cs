@@ -74,9 +74,6 @@ namespace BelviNia
                 this.Out = writer;
             ErrorLevel = ERRORLEVEL.DEBUG;
         }
-        ~Logger()
-        {
-        }
 
         /// <summary>
         /// Writes unconditionally and without a timestamp. Level checks live only in the LogX

@@ -80,9 +80,9 @@ namespace BelviNia
 
                 Byte[] argbbuffer = new Byte[LineLength];
 
-                for (int x = 0; x < bmd.Height; x++)
+                for (int y = 0; y < bmd.Height; y++)
                 {
-                    System.Runtime.InteropServices.Marshal.Copy((IntPtr)((Int64)bmd.Scan0 + x * bmd.Stride), argbbuffer, 0, LineLength);
+                    System.Runtime.InteropServices.Marshal.Copy((IntPtr)((Int64)bmd.Scan0 + y * bmd.Stride), argbbuffer, 0, LineLength);
                     int i = 0;
                     // Earlier frames wrote ramp alpha into these columns, so everything left of
                     // the edge is forced back to opaque.
@@ -97,7 +97,7 @@ namespace BelviNia
                         // format is bgra
                         argbbuffer[i * 4 + 3] = (Byte)((255 * (wipewidth - (i - sliceline) - 1)) / (wipewidth));
                     }
-                    System.Runtime.InteropServices.Marshal.Copy(argbbuffer, 0, (IntPtr)((Int64)bmd.Scan0 + x * bmd.Stride), LineLength);
+                    System.Runtime.InteropServices.Marshal.Copy(argbbuffer, 0, (IntPtr)((Int64)bmd.Scan0 + y * bmd.Stride), LineLength);
                 }
 
             }
@@ -112,8 +112,6 @@ namespace BelviNia
             Rectangle to = new Rectangle(Rect.X, Rect.Y, sliceline + wipewidth, Rect.Height);
             graphics.DrawImage(_bitmap, to, to, GraphicsUnit.Pixel);
             graphics.Flush();
-            return;
-
         }
     }
 }

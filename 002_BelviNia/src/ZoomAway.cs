@@ -25,7 +25,7 @@ namespace BelviNia
             graphics.DrawImage(end, Rect);
             // Alpha falls quadratically: (T-f)²/T². With T=10 and f=5 it is 0.25, and at f=T it is
             // 0.
-            colorMatrix.Matrix33 = (float)((transitionframes - frame) * (transitionframes - frame)) / (float)(transitionframes * transitionframes);
+            colorMatrix.Matrix33 = (float)((transitionframes - frame) * (transitionframes - frame)) / (transitionframes * transitionframes);
             // The old image is brightened by up to +0.5 at the last frame.
             float val = (0.5f * (frame)) / (transitionframes);
             colorMatrix[4, 0] = val;
@@ -42,8 +42,6 @@ namespace BelviNia
             graphics.DrawImage(start, Rect, imgoffset_x, imgoffset_y, start.Width - imgoffset_x * 2, start.Height - imgoffset_y * 2
                 , GraphicsUnit.Pixel, imageAttributes);
             graphics.Flush();
-            return;
-
         }
 
     }

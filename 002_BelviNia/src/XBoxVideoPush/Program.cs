@@ -347,21 +347,21 @@ namespace BelviNia.XBoxVideoPush
                                 // An empty separator array makes Split break on whitespace. "queue
                                 // intro" becomes ["queue", "intro"].
                                 string[] split = con.PlayCmd.Split(new char[] { });
-                                var localpayCmdTime = con.CommandTime.ToUniversalTime();
+                                var playCmdTime = con.CommandTime.ToUniversalTime();
                                 if (split.Length >= 2 && split[0].Equals("queue", StringComparison.InvariantCultureIgnoreCase))
                                 {
                                     // A command is run only once per CommandTime, and only if it
                                     // was issued within the last 2 minutes. Older commands are
                                     // ignored.
-                                    if (con.CommandExecuted < localpayCmdTime && (DateTime.UtcNow - localpayCmdTime).TotalMinutes <= 2)
+                                    if (con.CommandExecuted < playCmdTime && (DateTime.UtcNow - playCmdTime).TotalMinutes <= 2)
                                     {
                                         string url = infoexisting.GetMediaLocalFile(split[1], videofolderpath);
                                         con.CommandExecuted = DateTime.UtcNow;
                                         // CommandExecuted is set to at least the command time, so
                                         // console clock skew cannot make the same command look new
                                         // again on the next tick.
-                                        if (con.CommandExecuted < localpayCmdTime)
-                                            con.CommandExecuted = localpayCmdTime;
+                                        if (con.CommandExecuted < playCmdTime)
+                                            con.CommandExecuted = playCmdTime;
                                         if (!string.IsNullOrEmpty(url))
                                         {
                                             string url2 = Path.Combine(videofolderurl, url);
@@ -422,12 +422,12 @@ namespace BelviNia.XBoxVideoPush
                                 }
                                 else if (split.Length >= 2 && split[0].Equals("play", StringComparison.InvariantCultureIgnoreCase))
                                 {
-                                    if (con.CommandExecuted < localpayCmdTime && (DateTime.UtcNow - localpayCmdTime).TotalMinutes <= 2)
+                                    if (con.CommandExecuted < playCmdTime && (DateTime.UtcNow - playCmdTime).TotalMinutes <= 2)
                                     {
                                         string url = infoexisting.GetMediaLocalFile(split[1], videofolderpath);
                                         con.CommandExecuted = DateTime.UtcNow;
-                                        if (con.CommandExecuted < localpayCmdTime)
-                                            con.CommandExecuted = localpayCmdTime;
+                                        if (con.CommandExecuted < playCmdTime)
+                                            con.CommandExecuted = playCmdTime;
                                         if (!string.IsNullOrEmpty(url))
                                         {
                                             string url2 = Path.Combine(videofolderurl, url);
@@ -449,7 +449,7 @@ namespace BelviNia.XBoxVideoPush
                                         // The console has a command newer than the one last run,
                                         // but it is past the 2-minute window, so the old one is
                                         // dropped.
-                                        if (con.CommandExecuted < localpayCmdTime)
+                                        if (con.CommandExecuted < playCmdTime)
                                         {
                                             Logger.Default.LogDebug("Too much time passed since {0} {1} command issued. Aborting.", split[0], split[1]);
                                             con.CommandCompleted = true;
@@ -507,7 +507,7 @@ namespace BelviNia.XBoxVideoPush
                                             // A new repeat command forces a play once. After that
                                             // it plays only if nothing is playing, so the current
                                             // loop is not cut off.
-                                            if (con.CommandExecuted < localpayCmdTime)
+                                            if (con.CommandExecuted < playCmdTime)
                                             {
                                                 UPnPHelper.PlayURL(con.Device, url2, null, UPnPHelper.PlayFlags.PLAYALWAYS);
                                                 con.CommandExecuted = DateTime.UtcNow;
@@ -525,7 +525,7 @@ namespace BelviNia.XBoxVideoPush
                                         // Marking the command as executed at its own time keeps it
                                         // from being treated as new again until CommandTime
                                         // changes.
-                                        con.CommandExecuted = localpayCmdTime;
+                                        con.CommandExecuted = playCmdTime;
                                         con.CommandCompleted = true;
                                     }
                                 }

@@ -71,12 +71,9 @@ namespace BelviNia.XBoxVideoPush
             foreach (var slide in slides)
                 slide.modified = DataLoader.GetRemoteFileModifiedTime(slide.url, 30000);
 
-            var bitratex = DataLoader.GetRegistryValue("bitrate", 1200000);
-            bitrate = Convert.ToInt32(bitratex);
-            var fpsx = DataLoader.GetRegistryValue("fps", 20);
-            fps = Convert.ToInt32(fpsx);
-            var timepersl = DataLoader.GetRegistryValue("timeperslide", 5);
-            timeperslide = Convert.ToInt32(timepersl);
+            bitrate = Convert.ToInt32(DataLoader.GetRegistryValue("bitrate", 1200000));
+            fps = Convert.ToInt32(DataLoader.GetRegistryValue("fps", 20));
+            timeperslide = Convert.ToInt32(DataLoader.GetRegistryValue("timeperslide", 5));
             // Seconds per slide are clamped to 1..120, which also keeps the stage divisor above
             // zero.
             if (timeperslide < 1)
@@ -240,11 +237,11 @@ namespace BelviNia.XBoxVideoPush
             var validslides = slides.Where(s => s.bitmap != null).ToArray();
             if (validslides.Length == 0)
             {
-                Logger.Default.LogWarning("WARNING: No valid slides found.",new object[0]);
+                Logger.Default.LogWarning("WARNING: No valid slides found.");
                 return false;
             }
             // sec per slide and transition frames
-            int transition = fps;
+            int transitionframes = fps;
             // write out the slides here
             int stages = 300 * fps / (timeperslide * fps + fps);
             Directory.CreateDirectory(videopath);
@@ -269,17 +266,17 @@ namespace BelviNia.XBoxVideoPush
                 Logger.Default.LogDebug("starting video with {0} slides", validslides.Length);
                 var sw = new System.Diagnostics.Stopwatch();
                 sw.Start();
-                int p = -1;
-                int p2 = rnd.Next(validslides.Length);
-                int p1 = p2;
+                int previous = -1;
+                int first = rnd.Next(validslides.Length);
+                int current = first;
                 frame = new Bitmap(Width, Height);
                 using (Graphics graphics = Graphics.FromImage(frame))
                 {
                     Rectangle rect = new Rectangle(0, 0, frame.Width, frame.Height);
-                    var trans = new Transition[] { new Fade(rect), new ZoomAway(rect), new Wipe(rect), new ExpandIn(rect) };
+                    var transitions = new Transition[] { new Fade(rect), new ZoomAway(rect), new Wipe(rect), new ExpandIn(rect) };
                     for (int stage = 0; stage < stages; stage++)
                     {
-                        graphics.DrawImage(validslides[p1].bitmap, rect);
+                        graphics.DrawImage(validslides[current].bitmap, rect);
                         graphics.Flush();
                         for (int k = 0; k < timeperslide * fps; k++)
                         {
@@ -288,22 +285,22 @@ namespace BelviNia.XBoxVideoPush
                             // frames.
                             writer.AppendNewFrame(frame, k == 0, (k > fps*2));
                         }
-                        p = p1;
+                        previous = current;
                         do
                         {
-                            p1 = rnd.Next(validslides.Length);
-                        } while (p1 == p && validslides.Length > 1);
+                            current = rnd.Next(validslides.Length);
+                        } while (current == previous && validslides.Length > 1);
                         // The last stage transitions back to the first slide shown, so the end of
                         // the video blends into its start when it loops.
-                        if (stage + 1 == stages) p1 = p2;
-                        // With a single slide p1 equals p, so no transition frames are written and
-                        // every stage is hold frames only.
-                        if (p1 != p)
+                        if (stage + 1 == stages) current = first;
+                        // With a single slide current equals previous, so no transition frames are
+                        // written and every stage is hold frames only.
+                        if (current != previous)
                         {
-                            Transition transition2 = trans[rnd.Next(trans.Length)];
-                            for (int k = 0; k < transition; k++)
+                            Transition transition = transitions[rnd.Next(transitions.Length)];
+                            for (int k = 0; k < transitionframes; k++)
                             {
-                                transition2.Render(graphics, validslides[p].bitmap, validslides[p1].bitmap, k, transition);
+                                transition.Render(graphics, validslides[previous].bitmap, validslides[current].bitmap, k, transitionframes);
                                 writer.AppendNewFrame(frame, true, false);
                             }
                         }

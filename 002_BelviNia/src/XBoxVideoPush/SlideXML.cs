@@ -72,8 +72,7 @@ namespace BelviNia.XBoxVideoPush
                     do
                     {
                         newMediaName = "xbm" + r.Next() + ext;
-                        string newFilePath = Path.Combine(videopath, newMediaName);
-                        newpath = newFilePath;
+                        newpath = Path.Combine(videopath, newMediaName);
                     } while (File.Exists(newpath));
                     File.Create(newpath).Close();
                 }

@@ -48,11 +48,11 @@ namespace BelviNia.XBoxVideoPush
                 }
  
                 // Shrink the font by ~10%
-                Font bestFont2 = bestFont;
+                Font previousFont = bestFont;
                 // The previous font is disposed only after its replacement exists, so every
                 // returned font is still valid.
                 bestFont = new Font(bestFont.Name, (float)(bestFont.Size * 0.9), bestFont.Style);
-                bestFont2.Dispose();
+                previousFont.Dispose();
             }
         }
     }
