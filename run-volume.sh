@@ -7,7 +7,7 @@ set -eu
 top=$(cd "$(dirname "$0")" && pwd)
 run=${BELVINIA_RUN:-$(mktemp -d /tmp/belvinia-volume.XXXXXX)}
 mkdir -p "$run/htdocs" "$run/config" "$run/registry/LocalMachine/software/belvinia/volume/prefetch"
-dotnet build "$top/001_BelviNia/BelviNia.Volume.csproj" -nologo -v q >/dev/null
+dotnet build "$top/BelviNia.Volume/BelviNia.Volume.csproj" -nologo -v q >/dev/null
 
 cat > "$run/registry/LocalMachine/software/belvinia/volume/values.xml" <<VALUES
 <values>
@@ -29,5 +29,5 @@ trap 'kill "${pids[@]}" 2>/dev/null; wait 2>/dev/null' EXIT
 python3 -m http.server 8000 --bind 127.0.0.1 --directory "$run/htdocs" >"$run/miniweb.log" 2>&1 & pids+=($!)
 echo "run folder: $run (htdocs/ is the PreFetch folder, registry/ the settings)"
 
-app="$top/001_BelviNia/bin/Debug/net48/BelviNia.Volume.exe"
+app="$top/BelviNia.Volume/bin/Debug/net48/BelviNia.Volume.exe"
 if [ -z "${DISPLAY:-}" ]; then xvfb-run -a mono "$app"; else mono "$app"; fi

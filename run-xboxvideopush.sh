@@ -7,7 +7,7 @@ set -eu
 top=$(cd "$(dirname "$0")" && pwd)
 run=${BELVINIA_RUN:-$(mktemp -d /tmp/xboxvideopush.XXXXXX)}
 mkdir -p "$run/video" "$run/config" "$run/registry/LocalMachine/software/belvinia/xboxvideopush"
-dotnet build "$top/002_BelviNia/XBoxVideoPush.csproj" -nologo -v q >/dev/null
+dotnet build "$top/XBoxVideoPush/XBoxVideoPush.csproj" -nologo -v q >/dev/null
 dotnet build "$top/stubs/renderer/Renderer.csproj" -nologo -v q >/dev/null
 
 cat > "$run/registry/LocalMachine/software/belvinia/xboxvideopush/values.xml" <<VALUES
@@ -30,5 +30,5 @@ mono "$top/stubs/renderer/bin/Debug/net48/Renderer.exe" "Station 1" 8101 & pids+
 mono "$top/stubs/renderer/bin/Debug/net48/Renderer.exe" "Station 2" 8102 & pids+=($!)
 echo "run folder: $run (video/, registry/, config/BelviNia/XBoxVideoPush/ holds error.log and slideshow.xml)"
 
-app="$top/002_BelviNia/bin/Debug/net48/XBoxVideoPush.exe"
+app="$top/XBoxVideoPush/bin/Debug/net48/XBoxVideoPush.exe"
 if [ -z "${DISPLAY:-}" ]; then xvfb-run -a mono "$app"; else mono "$app"; fi

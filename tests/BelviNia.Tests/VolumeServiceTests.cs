@@ -78,7 +78,7 @@ namespace BelviNia.Tests
     }
 
     /// <summary>
-    /// Runs the service from Program.Main, as the program starts, for the tests of its REST jobs.
+    /// Runs the service from Program.Main, as the program starts, for the tests of its REST calls.
     /// </summary>
     public class VolumeServiceFixture : IDisposable
     {
@@ -264,7 +264,7 @@ namespace BelviNia.Tests
     }
 
     /// <summary>
-    /// The rules of the commands and of PreFetch that the jobs rest on.
+    /// The rules of the commands and of PreFetch that the REST interface rests on.
     /// </summary>
     [Collection(UiCollection.Name)]
     public class VolumeCommandTests : IDisposable

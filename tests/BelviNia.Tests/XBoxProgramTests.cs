@@ -11,7 +11,7 @@ using Xunit;
 namespace BelviNia.Tests
 {
     /// <summary>
-    /// Runs XBoxVideoPush from Program.Main, as it starts, for the tests of its tray jobs.
+    /// Runs XBoxVideoPush from Program.Main, as it starts, for the tests of its tray menu.
     /// </summary>
     public class XBoxProgramFixture : IDisposable
     {
