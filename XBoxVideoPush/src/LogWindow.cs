@@ -41,8 +41,7 @@ namespace BelviNia
                 // text shrinks back.
                 if (this.txtcontrol.TextLength + data.Length >= this.txtcontrol.MaxLength)
                 {
-                    string logstring = source.ToString();
-                    txtcontrol.Text = logstring;
+                    txtcontrol.Text = source.ToString();
                     txtcontrol.SelectionStart = this.txtcontrol.Text.Length;
                     txtcontrol.ScrollToCaret();
                     return;
@@ -82,8 +81,7 @@ namespace BelviNia
             {
                 // The full text is reloaded on show because lines written while hidden never
                 // reached the box.
-                string logstring = source.ToString();
-                txtcontrol.Text = logstring;
+                txtcontrol.Text = source.ToString();
                 txtcontrol.SelectionStart = txtcontrol.Text.Length;
                 txtcontrol.ScrollToCaret();
                 // The form subscribes only while visible and unsubscribes on hide, so a hidden

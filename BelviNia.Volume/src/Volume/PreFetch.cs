@@ -106,9 +106,9 @@ namespace BelviNia.Volume
 
                 // Read from the registry to override defaults
                 object uriValue = subKey.GetValue("Uri");
-                string Uri = uriValue != null ? uriValue.ToString() : null;
-                if (Uri != null)
-                    _urlPrefix = new Uri(Uri);
+                string uri = uriValue != null ? uriValue.ToString() : null;
+                if (uri != null)
+                    _urlPrefix = new Uri(uri);
 
                 subKey.Close();
                 localKey.Close();

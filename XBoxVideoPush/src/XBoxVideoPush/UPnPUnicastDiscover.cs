@@ -231,7 +231,6 @@ namespace BelviNia.XBoxVideoPush
 
         public void Kill()
         {
-            if (this == null) return;
             lock (this)
                 if (Alive)
                 {
