@@ -28,7 +28,7 @@ python3 -m http.server 8001 --bind 127.0.0.1 --directory "$top/stubs/server" >"$
 python3 -m http.server 8000 --bind 127.0.0.1 --directory "$run/video" >"$run/miniweb.log" 2>&1 & pids+=($!)
 mono "$top/stubs/renderer/bin/Debug/net48/Renderer.exe" "Station 1" 8101 & pids+=($!)
 mono "$top/stubs/renderer/bin/Debug/net48/Renderer.exe" "Station 2" 8102 & pids+=($!)
-echo "run folder: $run (video/, registry/, config/BelviNia/XBoxVideoPush/ holds error.log and slideshow.xml)"
+echo "run folder: $run (video/, registry/, config/BelviNia/XBoxVideoPush/ holds slideshow.xml and, under the version, error.log)"
 
 app="$top/XBoxVideoPush/bin/Debug/net48/XBoxVideoPush.exe"
 if [ -z "${DISPLAY:-}" ]; then xvfb-run -a mono "$app"; else mono "$app"; fi
